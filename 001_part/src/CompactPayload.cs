@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 
 internal static class CompactPayload {
-    const string DecoderHash = "e80db2dad715a6c5adabe292d31ed54e11f4e9b99ca349827b50573b175891bc";
+    const string DecoderHash = "01dcb209b4924cda41091552205e703466bcf9cd86cab05753efeffd40a77ec5"; // stubs/7zr; official 7zr.exe 26.06: e80db2dad715a6c5adabe292d31ed54e11f4e9b99ca349827b50573b175891bc
 
     static void WriteResource(string name, string destination) {
         using (Stream input = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))

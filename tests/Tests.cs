@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// Starts the built programs as a user does, each with a home folder of its own, on the display that
+// xvfb-run gives, and clicks their dialogs' buttons with xdotool. One class, so they never run at once.
+public class ProgramTests : IDisposable
+{
+    readonly string home = Path.Combine(Path.GetTempPath(), "home-" + Guid.NewGuid().ToString("N"));
+    readonly string target;
+
+    public ProgramTests()
+    {
+        target = Path.Combine(home, ".local", "share", "Programs", "PddMerchantCenter");
+        Directory.CreateDirectory(home);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(home, true);
+    }
+
+    static void Start(string file, string arguments, Action<ProcessStartInfo> setup = null)
+    {
+        var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false };
+        if (setup != null) setup(info);
+        using (Process process = Process.Start(info)) { Assert.True(process.WaitForExit(60000)); Assert.Equal(0, process.ExitCode); }
+    }
+
+    void Run(string program, params string[] buttons)
+    {
+        var info = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program)) { UseShellExecute = false, WorkingDirectory = home };
+        info.EnvironmentVariables["HOME"] = home;
+        using (Process process = Process.Start(info))
+        {
+            foreach (string button in buttons) Start("timeout", "30 xdotool search --sync --onlyvisible --name ^" + button + "$ mousemove --window %1 10 10 click 1");
+            Assert.True(process.WaitForExit(30000));
+        }
+    }
+
+    [Fact]
+    public void InstallUnpacksThePayloadIntoTheFolderThatUninstallRemoves()
+    {
+        Run("Install.exe", "OK");
+        Assert.True(File.Exists(Path.Combine(target, "placeholder.txt")));
+        Assert.True(File.Exists(Path.Combine(target, "7-Zip-LICENSE.txt")));
+        Assert.Empty(Directory.GetDirectories(Path.GetDirectoryName(target), "*.payload-*"));
+    }
+}
+
+// Through the installer's own CompactPayload and embedded resources.
+public class CompactPayloadTests : IDisposable
+{
+    readonly string destination = Path.Combine(Path.GetTempPath(), "payload-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(destination)) Directory.Delete(destination, true);
+    }
+
+    [Fact]
+    public void AnExistingDestinationIsRefusedAndLeftAsItWas()
+    {
+        string earlier = Path.Combine(destination, "earlier.txt");
+        Directory.CreateDirectory(destination);
+        File.WriteAllText(earlier, "earlier");
+        Exception error = Assert.Throws<Exception>(() => CompactPayload.Extract(destination, "", null));
+        Assert.Equal("目标目录已存在，请选择新的测试目录。", error.Message);
+        Assert.Equal(new[] { earlier }, Directory.GetFileSystemEntries(destination));
+        Assert.Equal("earlier", File.ReadAllText(earlier));
+    }
+
+    [Fact]
+    public void AWrongHashFailsTheCheckAndLeavesNoFolder()
+    {
+        Exception error = Assert.Throws<Exception>(() => CompactPayload.Extract(destination, new string('0', 64), null));
+        Assert.Equal("安装文件校验失败，请从官网下载完整文件。", error.Message);
+        Assert.False(Directory.Exists(destination));
+        Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), Path.GetFileName(destination) + ".payload-*"));
+    }
+}
