@@ -8,16 +8,22 @@ using Xunit;
 public class ProgramTests : IDisposable
 {
     readonly string home = Path.Combine(Path.GetTempPath(), "home-" + Guid.NewGuid().ToString("N"));
-    readonly string target;
+    readonly string target, key, app;
+    readonly string[] shortcuts;
+    Process running;
 
     public ProgramTests()
     {
         target = Path.Combine(home, ".local", "share", "Programs", "PddMerchantCenter");
+        key = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "uninstall", "pddmerchantcenter");
+        app = Path.Combine(target, "app");
+        shortcuts = new[] { Path.Combine(home, "Desktop", "爆品雷达.lnk"), Path.Combine(home, "Desktop", "拼多多商家数据处理中心.lnk") };
         Directory.CreateDirectory(home);
     }
 
     public void Dispose()
     {
+        if (running != null && !running.HasExited) running.Kill();
         Directory.Delete(home, true);
     }
 
@@ -39,6 +45,16 @@ public class ProgramTests : IDisposable
         }
     }
 
+    void Arrange()
+    {
+        Directory.CreateDirectory(target);
+        Directory.CreateDirectory(key);
+        Directory.CreateDirectory(Path.GetDirectoryName(shortcuts[0]));
+        foreach (string shortcut in shortcuts) File.WriteAllText(shortcut, "");
+        Start("cp", "/bin/sleep " + app);
+        running = Process.Start(app, "600");
+    }
+
     [Fact]
     public void InstallUnpacksThePayloadIntoTheFolderThatUninstallRemoves()
     {
@@ -46,6 +62,28 @@ public class ProgramTests : IDisposable
         Assert.True(File.Exists(Path.Combine(target, "placeholder.txt")));
         Assert.True(File.Exists(Path.Combine(target, "7-Zip-LICENSE.txt")));
         Assert.Empty(Directory.GetDirectories(Path.GetDirectoryName(target), "*.payload-*"));
+    }
+
+    [Fact]
+    public void UninstallStopsTheAppAndRemovesItsFolderShortcutsAndKey()
+    {
+        Arrange();
+        Run("Uninstall.exe", "Yes", "OK");
+        Assert.True(running.WaitForExit(5000));
+        Assert.False(Directory.Exists(target));
+        Assert.False(Directory.Exists(key));
+        foreach (string shortcut in shortcuts) Assert.False(File.Exists(shortcut));
+    }
+
+    [Fact]
+    public void UninstallAnsweredNoLeavesEverything()
+    {
+        Arrange();
+        Run("Uninstall.exe", "No");
+        Assert.False(running.HasExited);
+        Assert.True(File.Exists(app));
+        Assert.True(Directory.Exists(key));
+        foreach (string shortcut in shortcuts) Assert.True(File.Exists(shortcut));
     }
 }
 
