@@ -27,11 +27,9 @@ public class ProgramTests : IDisposable
         Directory.Delete(home, true);
     }
 
-    static void Start(string file, string arguments, Action<ProcessStartInfo> setup = null)
+    static void Start(string file, string arguments)
     {
-        var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false };
-        if (setup != null) setup(info);
-        using (Process process = Process.Start(info)) { Assert.True(process.WaitForExit(60000)); Assert.Equal(0, process.ExitCode); }
+        using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false })) { Assert.True(process.WaitForExit(60000)); Assert.Equal(0, process.ExitCode); }
     }
 
     void Run(string program, params string[] buttons)
