@@ -68,17 +68,17 @@ internal class Uninstall
     {
         if (MessageBox.Show("卸载「爆品雷达」？云端账号及本机经营数据不会删除。", "卸载 爆品雷达", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             return;
-        string roaming = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
-        string target = Path.Combine(roaming, "PddMerchantCenter");
+        string programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
+        string target = Path.Combine(programs, "PddMerchantCenter");
         try
         {
             // Guards the recursive delete: it only proceeds when the target resolves to exactly
             // Programs\PddMerchantCenter under local app data.
-            if(!Path.GetFullPath(target).Equals(Path.Combine(Path.GetFullPath(roaming),"PddMerchantCenter"),StringComparison.OrdinalIgnoreCase))throw new Exception("卸载路径无效");
+            if(!Path.GetFullPath(target).Equals(Path.Combine(Path.GetFullPath(programs),"PddMerchantCenter"),StringComparison.OrdinalIgnoreCase))throw new Exception("卸载路径无效");
             if (Directory.Exists(target)) { StopTargetProcesses(target); Directory.Delete(target, true); }
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             // Shortcuts under both the current and the legacy product name are removed.
-            foreach(string product in new[]{Product,LegacyProduct}){string d1=Path.Combine(desktop, product+".lnk");if(File.Exists(d1)) File.Delete(d1);
+            foreach(string product in new[]{Product,LegacyProduct}){string shortcut=Path.Combine(desktop, product+".lnk");if(File.Exists(shortcut)) File.Delete(shortcut);
             string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", product);
             if (Directory.Exists(startMenu)) Directory.Delete(startMenu, true);
             }
